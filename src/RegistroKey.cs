@@ -217,9 +217,9 @@ namespace RegistroWF
             }
             catch (Exception ex)
             {
-                // The message always names HKEY_CURRENT_USER, even when the failure came from the
-                // HKEY_LOCAL_MACHINE attempt, and appends the inner message with no separator.
-                throw new Exception(@"Se presentó un error al acceder a la clave del registro de Windows: HKEY_CURRENT_USER\Software\Classes\" + ServerName + ex.Message);
+                // Only a failure of the HKEY_CURRENT_USER attempt reaches here; a machine-wide
+                // failure was caught above and fell back to it.
+                throw new Exception(@"Se presentó un error al acceder a la clave del registro de Windows: HKEY_CURRENT_USER\Software\Classes\" + ServerName + " - " + ex.Message);
             }
             finally
             {
