@@ -11,20 +11,20 @@ namespace RegistroWF
         /// </summary>
         public static void RegistrarDll(string ServerName, string GUID, string KeyToken)
         {
-            Microsoft.Win32.RegistryKey registry = Microsoft.Win32.Registry.LocalMachine; ;
+            Microsoft.Win32.RegistryKey registry = Microsoft.Win32.Registry.LocalMachine;
 
             // The DLL is expected in the Ophelia folder under the user's local application data,
             // even when the keys are written machine-wide.
-            var system32 = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Ophelia\";
+            var dllFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Ophelia\";
 
             // Only the text before the first dot is used, so "Foo.Bar" gives "Foo.dll" and
             // assembly name "Foo"; a name with no dot uses the whole string.
-            var arr = ServerName.Split('.');
+            var nameParts = ServerName.Split('.');
 
-            var dllName = arr[0] + ".dll";
+            var dllName = nameParts[0] + ".dll";
 
 
-            var DLLPath = system32 + dllName;
+            var DLLPath = dllFolder + dllName;
 
             try
             {
@@ -65,8 +65,7 @@ namespace RegistroWF
                         registry.SetValue("", ServerName);
                         registry.CreateSubKey("InprocServer32");
                         registry = registry.OpenSubKey("InprocServer32", true);
-                        var arr2 = ServerName.Split('.');
-                        var AssemblyName = arr2[0];
+                        var AssemblyName = nameParts[0];
                         // mscoree.dll as the server tells COM to load the class through the .NET
                         // runtime, which then reads Assembly, Class, CodeBase and RuntimeVersion
                         // below.
@@ -104,8 +103,7 @@ namespace RegistroWF
                         registry.SetValue("", ServerName);
                         registry.CreateSubKey("InprocServer32");
                         registry = registry.OpenSubKey("InprocServer32", true);
-                        var arr2 = ServerName.Split('.');
-                        var AssemblyName = arr2[0];
+                        var AssemblyName = nameParts[0];
                         registry.SetValue("", @"mscoree.dll");
                         registry.SetValue("Assembly", AssemblyName + ", Version=1.0.0.0, Culture=neutral, PublicKeyToken=" + KeyToken);
                         registry.SetValue("Class", ServerName);
@@ -159,8 +157,7 @@ namespace RegistroWF
                         registry.SetValue("", ServerName);
                         registry.CreateSubKey("InprocServer32");
                         registry = registry.OpenSubKey("InprocServer32", true);
-                        var arr2 = ServerName.Split('.');
-                        var AssemblyName = arr2[0];
+                        var AssemblyName = nameParts[0];
                         registry.SetValue("", @"mscoree.dll");
                         registry.SetValue("Assembly", AssemblyName + ", Version=1.0.0.0, Culture=neutral, PublicKeyToken=" + KeyToken);
                         registry.SetValue("Class", ServerName);
@@ -192,8 +189,7 @@ namespace RegistroWF
                         registry.SetValue("", ServerName);
                         registry.CreateSubKey("InprocServer32");
                         registry = registry.OpenSubKey("InprocServer32", true);
-                        var arr2 = ServerName.Split('.');
-                        var AssemblyName = arr2[0];
+                        var AssemblyName = nameParts[0];
                         registry.SetValue("", @"mscoree.dll");
                         registry.SetValue("Assembly", AssemblyName + ", Version=1.0.0.0, Culture=neutral, PublicKeyToken=" + KeyToken);
                         registry.SetValue("Class", ServerName);
