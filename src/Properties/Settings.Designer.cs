@@ -4,9 +4,7 @@ namespace RegistroWF.Properties {
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.1.0.0")]
     internal sealed partial class Settings
-#pragma warning disable CA2006 // Use a safe handle to encapsulate native resources
         : global::System.Configuration.ApplicationSettingsBase {
-#pragma warning restore CA2006
         
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
